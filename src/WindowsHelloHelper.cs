@@ -13,6 +13,7 @@ using System.Security.Cryptography;
 using Windows.Security.Credentials;
 using Windows.Security.Cryptography;
 using Windows.Storage.Streams;
+using Buffer = System.Buffer;
 
 internal static class WindowsHelloHelper
 {
